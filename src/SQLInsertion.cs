@@ -237,7 +237,7 @@ namespace DDEngine
             try
             {
                 string[] ExchDetails = Regex.Split(RawData, Environment.NewLine);
-                ErrorDetail objError = new ErrorDetail();
+                bool bHasRecords = false;
                 foreach (string strExchRec in ExchDetails)
                 {
                     XmlSerializer deserializer = new XmlSerializer(typeof(PatterExchnCollection));
@@ -256,17 +256,22 @@ namespace DDEngine
 
                         if (Patterns != null)
                         {
-                            InsertSuccessExchDataToSQL();
+                            bHasRecords = true;
                         }
 
                     }
                 }
 
-                if (!objError.bIsSuccess)
+                if (bHasRecords)
                 {
-                    string strExchSuccessFilePath = m_ExchSuccessFilePath.TrimEnd('\\');
+                    string strExchSuccessFilePath = m_ExchSuccessFilePath.TrimEnd('\\') + "\\" + DateTime.Now.Ticks.ToString() + m_Extension.TrimStart('*');
 
-                    File.AppendAllText(strExchSuccessFilePath + "\\" + DateTime.Now.Ticks.ToString() + ".txt", RawData);
+                    File.AppendAllText(strExchSuccessFilePath, RawData);
+                    lock (_insertQueryWaitingList.Value)
+                    {
+                        _insertQueryWaitingList.Value.Enqueue(strExchSuccessFilePath);
+                    }
+                    InsertSuccessExchDataToSQL();
                 }
             }
             catch (Exception ex)
