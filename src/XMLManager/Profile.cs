@@ -13,7 +13,7 @@ namespace XMLManager
         public string Name { get; set; }
 
         /// <summary>
-        /// 1 turns the count of every pattern on
+        /// 1 sets DataDiscovery's bIsGetAllCount
         /// </summary>
         [XmlElement("showregexcount")]
         public int ShowRegexCount { get; set; }
@@ -22,7 +22,7 @@ namespace XMLManager
         public Templates Templates { get; set; }
 
         /// <summary>
-        /// Text of the form [server]..[/server][database]..[/database][user]..[/user][password]..[/password][integratedsecurity]..[/integratedsecurity] in angle brackets
+        /// The server, database, user, password and integratedsecurity elements as text (CDATA in the profile file), as SQLInsertion.ReadDBInfo splits them
         /// </summary>
         [XmlElement("dbconnectionstring")]
         public string DBConnectionString { get; set; }
