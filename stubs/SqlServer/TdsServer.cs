@@ -567,10 +567,9 @@ namespace SqlServerStandIn
             }
             if (column.Type == "datetime")
             {
-                return size == 8 ? new DateTime(1900, 1, 1).AddDays(r.ReadInt32()).AddMilliseconds(r.ReadUInt32() * 10 / 3.0)
-                                 : new DateTime(1900, 1, 1).AddDays(r.ReadUInt16()).AddMinutes(r.ReadUInt16());
+                return new DateTime(1900, 1, 1).AddDays(r.ReadInt32()).AddMilliseconds(r.ReadUInt32() * 10 / 3.0);
             }
-            return size == 8 ? (object)r.ReadInt64() : size == 4 ? r.ReadInt32() : size == 2 ? r.ReadInt16() : (object)r.ReadByte();
+            return size == 8 ? (object)r.ReadInt64() : r.ReadInt32();
         }
 
         static string Show(object value)
