@@ -89,6 +89,15 @@ public class DDCReadTests
         Assert.False(reader.GetTextFromPDF(notPdf, ref text, ref message, true));
         Assert.NotEqual("", message);
 
+        // protected.pdf has the user password "secret"
+        string locked = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "protected.pdf");
+        message = "";
+        Assert.False(reader.GetTextFromPDF(File.ReadAllBytes(locked), ref text, ref message, true));
+        Assert.Equal("File cannot be processed.", message);
+        message = "";
+        Assert.False(reader.GetTextFromPDF(locked, ref text, ref message, true));
+        Assert.Equal("File cannot be processed.", message);
+
         ErrorDetail error = new ErrorDetail();
         reader.ParsePPTX(notPdf, ref error);
         Assert.False(error.bIsSuccess);

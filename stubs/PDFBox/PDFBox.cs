@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+using UglyToad.PdfPig.Exceptions;
 
 namespace java.io
 {
@@ -36,12 +37,27 @@ namespace org.apache.pdfbox.pdmodel
 
         public static PDDocument load(byte[] input)
         {
-            return new PDDocument(PdfDocument.Open(input));
+            return open(() => PdfDocument.Open(input));
         }
 
         public static PDDocument load(java.io.File file)
         {
-            return new PDDocument(PdfDocument.Open(file.path));
+            return open(() => PdfDocument.Open(file.path));
+        }
+
+        /// <summary>
+        /// A PDF whose user password is not empty is refused the way PDFBox refuses it
+        /// </summary>
+        private static PDDocument open(Func<PdfDocument> openDocument)
+        {
+            try
+            {
+                return new PDDocument(openDocument());
+            }
+            catch (PdfDocumentEncryptedException ex)
+            {
+                throw new System.IO.IOException("Cannot decrypt PDF, the password is incorrect", ex);
+            }
         }
 
         public void close()
