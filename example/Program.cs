@@ -21,6 +21,12 @@ class Program
                 {
                     reader.GetTextFromPDF(args[2], ref text, ref message, true);
                 }
+                else if (Path.GetExtension(args[2]).ToLowerInvariant() == ".pptx")
+                {
+                    ErrorDetail readError = new ErrorDetail();
+                    text = reader.ParsePPTX(args[2], ref readError);
+                    message = readError.bIsSuccess ? "" : readError.strErrorMessage;
+                }
                 else
                 {
                     text = reader.ReadFileByIFilter(args[2], ref message);

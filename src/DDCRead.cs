@@ -19,11 +19,12 @@ namespace DDEngine
 
         /// <summary>
         /// Reads an .xlsx package: numeric cell values from every worksheet part, then the text
-        /// elements of the part at loc. Failures are written into ObjErrorDetails instead of being
-        /// thrown.
+        /// elements of the part at loc, and returns them. Failures are written into ObjErrorDetails
+        /// instead of being thrown.
         /// </summary>
-        private void ParseDataXl(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
+        private string ParseDataXl(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
         {
+            string strText = "";
             ZipArchive zip = ZipFile.OpenRead(filePath);
             IEnumerable<ZipArchiveEntry> entries = zip.Entries.Where(b => b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml"));
 
@@ -49,10 +50,11 @@ namespace DDEngine
                                                      where t.Parent.Attribute("t") == null
                                                      select Environment.NewLine + t.Value;
 
-                    string.Join(Environment.NewLine, newValuesF.Select(p => p.ToString()).ToArray());
+                    strText += string.Join(Environment.NewLine, newValuesF.Select(p => p.ToString()).ToArray());
                     Streamreader.Dispose();
                     textReader.Dispose();
                 }
+                zip.Dispose();
                 zip = ZipFile.OpenRead(filePath);
 
                 entries = zip.Entries.Where(b => b.FullName == loc);
@@ -69,7 +71,7 @@ namespace DDEngine
 
                                                     select Environment.NewLine + t.Value;
 
-                    string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
+                    strText += string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
                     Streamreader.Dispose();
                     textReader.Dispose();
                 }
@@ -80,14 +82,16 @@ namespace DDEngine
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
             zip.Dispose();
+            return strText;
         }
 
         /// <summary>
-        /// Reads the "p" elements, in the root's namespace, from the package part at loc. Errors
-        /// are reported through ObjErrorDetails.
+        /// Reads the "p" elements, in the root's namespace, from the package part at loc, and
+        /// returns them. Errors are reported through ObjErrorDetails.
         /// </summary>
-        private void ParseData(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
+        private string ParseData(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
         {
+            string strText = "";
             ZipArchive zip = ZipFile.OpenRead(filePath);
             IEnumerable<ZipArchiveEntry> data = zip.Entries.Where(b => b.FullName == loc);
 
@@ -107,7 +111,7 @@ namespace DDEngine
 
                                                     select Environment.NewLine + t.Value;
 
-                    string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
+                    strText = string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
                     Streamreader.Dispose();
                     textReader.Dispose();
                 }
@@ -118,13 +122,16 @@ namespace DDEngine
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
             zip.Dispose();
+            return strText;
         }
 
         /// <summary>
-        /// Reads the "t" elements from the package part at loc, using the root's namespace.
+        /// Reads the "t" elements from the package part at loc, using the root's namespace, and
+        /// returns them.
         /// </summary>
-        private void ParseDataDocx(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
+        private string ParseDataDocx(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
         {
+            string strText = "";
             ZipArchive zip = ZipFile.OpenRead(filePath);
             IEnumerable<ZipArchiveEntry> data = zip.Entries.Where(b => b.FullName == loc);
 
@@ -146,7 +153,7 @@ namespace DDEngine
 
                                                     select Environment.NewLine + t.Value;
 
-                    string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
+                    strText = string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
                     Streamreader.Dispose();
                     textReader.Dispose();
                 }
@@ -158,13 +165,15 @@ namespace DDEngine
             }
 
             zip.Dispose();
+            return strText;
         }
 
         /// <summary>
-        /// Reads text:p paragraphs from an OpenDocument part at loc.
+        /// Reads text:p paragraphs from an OpenDocument part at loc and returns them.
         /// </summary>
-        private void ParseDataOds(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
+        private string ParseDataOds(string filePath, string loc, ref ErrorDetail ObjErrorDetails)
         {
+            string strText = "";
             ZipArchive zip = ZipFile.OpenRead(filePath);
             IEnumerable<ZipArchiveEntry> data = zip.Entries.Where(b => b.FullName == loc);
 
@@ -187,7 +196,7 @@ namespace DDEngine
 
                                                     select Environment.NewLine + t.Value;
 
-                    string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
+                    strText = string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
                     Streamreader.Dispose();
                     textReader.Dispose();
                 }
@@ -198,21 +207,24 @@ namespace DDEngine
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
             zip.Dispose();
+            return strText;
         }
 
         /// <summary>
-        /// Walks every slide part of a .pptx file, counting slides in slideNumber. Any failure sets
-        /// bIsSuccess to false with the exception message.
+        /// Walks every slide part of a .pptx file, counting slides in slideNumber, and returns the
+        /// text of the slides. Any failure sets bIsSuccess to false with the exception message.
         /// </summary>
-        public void ParsePPTX(string strFileName, ref ErrorDetail ObjErrorDetails)
+        public string ParsePPTX(string strFileName, ref ErrorDetail ObjErrorDetails)
         {
             int slideNumber = 0;
+            string strText = "";
             MemoryStream strMem = new MemoryStream();
             StringBuilder sb = new StringBuilder();
+            ZipArchive zip = null;
 
             try
             {
-                ZipArchive zip = ZipFile.OpenRead(strFileName);
+                zip = ZipFile.OpenRead(strFileName);
 
                 var files = zip.Entries.Where(b => b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml"));
                 foreach (var entry in files)
@@ -235,11 +247,12 @@ namespace DDEngine
 
                                                     select Environment.NewLine + t.Value;
 
-                    string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray());
+                    sb.Append(string.Join(Environment.NewLine, newValues.Select(p => p.ToString()).ToArray()));
 
                     Streamreader.Dispose();
                     textReader.Dispose();
                 }
+                strText = sb.ToString();
                 strMem.Dispose();
                 sb.Clear();
                 sb = null;
@@ -249,7 +262,12 @@ namespace DDEngine
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
+                if (zip != null)
+                {
+                    zip.Dispose();
+                }
             }
+            return strText;
         }
 
 

@@ -56,12 +56,13 @@ public class DDCReadTests
     }
 
     [Fact]
-    public void PptxSlidesAreWalked()
+    public void PptxSlideTextIsRead()
     {
         ErrorDetail error = new ErrorDetail();
-        new DDCRead().ParsePPTX(Pptx("Slide one", "Slide two"), ref error);
+        string text = new DDCRead().ParsePPTX(Pptx("Slide one", "Slide two"), ref error);
 
         Assert.True(error.bIsSuccess);
+        Assert.Matches("Slide one\\s+Slide two", text);
     }
 
     [Fact]
