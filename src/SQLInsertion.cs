@@ -102,13 +102,13 @@ namespace DDEngine
                     CreateColumnInExchDataTable();
                     CreateColumnInExchFailedDataTable();
 
-                    m_ExchSuccessFilePath = m_DllFolderPath.TrimEnd('\\') + "\\DDCModule\\ExchCache\\" + m_ObjProfile.Name + "\\Success";
+                    m_ExchSuccessFilePath = m_ClassifiedDataPath.TrimEnd('\\') + "\\Success";
                     if (!Directory.Exists(m_ExchSuccessFilePath))
                     {
                         Directory.CreateDirectory(m_ExchSuccessFilePath);
                     }
 
-                    m_ExchFailedFilePath = m_DllFolderPath.TrimEnd('\\') + "\\DDCModule\\ExchCache\\" + m_ObjProfile.Name + "\\Failed";
+                    m_ExchFailedFilePath = m_ClassifiedDataPath.TrimEnd('\\') + "\\Failed";
                     if (!Directory.Exists(m_ExchFailedFilePath))
                     {
                         Directory.CreateDirectory(m_ExchFailedFilePath);
@@ -193,13 +193,13 @@ namespace DDEngine
                     CreateColumnInExchDataTable();
                     CreateColumnInExchFailedDataTable();
 
-                    m_ExchSuccessFilePath = m_DllFolderPath.TrimEnd('\\') + "\\DDCModule\\ExchCache\\" + m_ObjProfile.Name + "\\Success";
+                    m_ExchSuccessFilePath = m_ClassifiedDataPath.TrimEnd('\\') + "\\Success";
                     if (!Directory.Exists(m_ExchSuccessFilePath))
                     {
                         Directory.CreateDirectory(m_ExchSuccessFilePath);
                     }
 
-                    m_ExchFailedFilePath = m_DllFolderPath.TrimEnd('\\') + "\\DDCModule\\ExchCache\\" + m_ObjProfile.Name + "\\Failed";
+                    m_ExchFailedFilePath = m_ClassifiedDataPath.TrimEnd('\\') + "\\Failed";
                     if (!Directory.Exists(m_ExchFailedFilePath))
                     {
                         Directory.CreateDirectory(m_ExchFailedFilePath);
@@ -1310,7 +1310,7 @@ namespace DDEngine
                                 {
                                     _profile = (Profile)XMLParser.ParseXML(XMLPath, typeof(Profile));
                                 }
-                                if ((DateTime.Now - diTempProfile.LastWriteTime).Minutes > 5)
+                                if ((DateTime.Now - diTempProfile.LastWriteTime).TotalMinutes > 5)
                                 {
                                     string[] strFilePaths = Directory.GetFiles(diTempProfile.FullName, "*", SearchOption.AllDirectories);
                                     if (strFilePaths.Count() == 0)
@@ -1541,7 +1541,7 @@ namespace DDEngine
 
             string insertionTime = string.Format("{0}{1}{2} {3}:{4}:{5}", dt.Year.ToString(), dt.Month.ToString("00"), dt.Day.ToString("00"), dt.Hour.ToString("00"), dt.Minute.ToString("00"), dt.Second.ToString("00"));
 
-            string strLastModDate = patterns.LastModificationTime.Split('_')[0] + patterns.LastModificationTime.Split('_')[1] + patterns.LastModificationTime.Split('_')[2] + " " +
+            string strLastModDate = patterns.LastModificationTime == "NULL" ? patterns.LastModificationTime : patterns.LastModificationTime.Split('_')[0] + patterns.LastModificationTime.Split('_')[1] + patterns.LastModificationTime.Split('_')[2] + " " +
                             patterns.LastModificationTime.Split('_')[3] + ":" + patterns.LastModificationTime.Split('_')[4] + ":" + patterns.LastModificationTime.Split('_')[5];
 
             string strLastAccessedTime = patterns.LastAccessedTime.Split('_')[0] + patterns.LastAccessedTime.Split('_')[1] + patterns.LastAccessedTime.Split('_')[2] + " " +
@@ -1921,7 +1921,7 @@ namespace DDEngine
                 {
 
                     this.component.Dispose();
-                    
+                    CloseSQLConnection(m_ObjSqlConnection);
                 }
 
                 this.disposed = true;

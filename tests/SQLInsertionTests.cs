@@ -61,9 +61,9 @@ public static class Exchange
         }
     }
 
-    public static string Record(string guid)
+    public static string Record(string guid, string modified = "2026_12_01_10_15_00")
     {
-        return "<PatterExchnCollection><ServerName>EXCH01</ServerName><MailboxName>alice</MailboxName><Subject>Mail " + guid + " & more</Subject><MailPath>\\Inbox\\" + guid + "</MailPath><GUID>" + guid + "</GUID><ProfileId>7</ProfileId><LastModificationTime>2026_12_01_10_15_00</LastModificationTime><LastAccessedTime>2026_12_02_09_00_30</LastAccessedTime><Patterns><PatternExchDDC><Name>Credit Card Number</Name><Count>2</Count><RiskLevel>5</RiskLevel><MonatoryLevel>10</MonatoryLevel><strTempletesValue>PCI DSS</strTempletesValue></PatternExchDDC></Patterns></PatterExchnCollection>";
+        return "<PatterExchnCollection><ServerName>EXCH01</ServerName><MailboxName>alice</MailboxName><Subject>Mail " + guid + " & more</Subject><MailPath>\\Inbox\\" + guid + "</MailPath><GUID>" + guid + "</GUID><ProfileId>7</ProfileId><LastModificationTime>" + modified + "</LastModificationTime><LastAccessedTime>2026_12_02_09_00_30</LastAccessedTime><Patterns><PatternExchDDC><Name>Credit Card Number</Name><Count>2</Count><RiskLevel>5</RiskLevel><MonatoryLevel>10</MonatoryLevel><strTempletesValue>PCI DSS</strTempletesValue></PatternExchDDC></Patterns></PatterExchnCollection>";
     }
 
     public static void DumpError(SQLInsertion insertion, string guid)
@@ -110,6 +110,7 @@ public class SQLInsertionTests : IClassFixture<SQLInsertionTests.StandIn>
         public readonly TdsServer Server;
         public readonly string Journal = Path.Combine(Exchange.Folder, "journal.txt");
         public readonly SQLInsertion FileServer;
+        public readonly string FileServerSetup;
 
         public StandIn()
         {
@@ -118,7 +119,9 @@ public class SQLInsertionTests : IClassFixture<SQLInsertionTests.StandIn>
             Server.Start();
             Exchange.WriteProfile("FS", Server.Port);
             Directory.CreateDirectory(Exchange.Cache("TempFileServer", "FS"));
+            long logLength = File.Exists(Exchange.Log) ? new FileInfo(Exchange.Log).Length : 0;
             FileServer = Exchange.Start(() => new SQLInsertion("exchange"));
+            FileServerSetup = Exchange.ReadShared(Exchange.Log, logLength);
             Exchange.WaitFor(() => Text.Contains("CREATED TABLE [DDC_Test] ExchangeServerDetails"), 30);
         }
 
@@ -155,6 +158,8 @@ public class SQLInsertionTests : IClassFixture<SQLInsertionTests.StandIn>
             && !Directory.EnumerateFiles(Exchange.Cache("PR", "Success"), "*.exch").Any(), 150);
 
         string journal = standIn.Text;
+        Assert.Contains("Component Intialize", standIn.FileServerSetup);
+        Assert.DoesNotContain("Function Name : SQLInsertion , Error", standIn.FileServerSetup);
         Assert.Contains("CREATED DATABASE DDC_Test", journal);
         Assert.Contains("CREATED TABLE [DDC_Test] tblExchangeSensitiveData", journal);
         Assert.Contains("CREATED TABLE [DDC_Test] tblExchErrorInfo", journal);
@@ -187,9 +192,9 @@ public class SQLInsertionTests : IClassFixture<SQLInsertionTests.StandIn>
     {
         SQLInsertion sender = Exchange.Start(() => new SQLInsertion("exchange", Exchange.WriteProfile("SEND", standIn.Server.Port)));
 
-        sender.SendExchDataToSQL(Exchange.Record("S-1") + Environment.NewLine + Environment.NewLine + Exchange.Record("S-2"));
+        sender.SendExchDataToSQL(Exchange.Record("S-1") + Environment.NewLine + Environment.NewLine + Exchange.Record("S-3", "NULL") + Environment.NewLine + Exchange.Record("S-2"));
 
-        Exchange.WaitFor(() => standIn.Text.Contains("N'S-1','20261202 09:00:30',2,20,N'PCI DSS');") && standIn.Text.Contains("N'S-2','20261202 09:00:30',2,20,N'PCI DSS');")
+        Exchange.WaitFor(() => standIn.Text.Contains("N'S-1','20261202 09:00:30',2,20,N'PCI DSS');") && standIn.Text.Contains("Values (NULL,N'\\Inbox\\S-3'") && standIn.Text.Contains("N'S-2','20261202 09:00:30',2,20,N'PCI DSS');")
             && !Directory.EnumerateFiles(Exchange.Cache("SEND", "Success")).Any(), 10);
 
         long logLength = new FileInfo(Exchange.Log).Length;
