@@ -337,6 +337,7 @@ namespace DDEngine
                         int iMatchCounter = RegexMatches[i].Count;
                         int iTempMatchCounter = 0;
                         int iFalseCounter = 0;
+                        bIsDomainFound = false;
                         for (int j = 0; j < RegexMatches[i].Count; j++)
                         {
                             bool bIsValidate = false;
@@ -400,6 +401,7 @@ namespace DDEngine
                                 if (bValidationChecksum)
                                 {
                                     bIsValidateChecksum = true;
+                                    iTempMatchCounter++;
                                 }
                             }
 
@@ -420,11 +422,11 @@ namespace DDEngine
                         {
                             iMatchRegexCount[i] = iFalseCounter;
                         }
-                        if (IRegexProfileCollection[i].supportEvidence != null && IRegexProfileCollection[i].supportEvidence.Enabled == 0)
+                        else if (IRegexProfileCollection[i].supportEvidence != null && IRegexProfileCollection[i].supportEvidence.Enabled == 0)
                         {
                             iMatchRegexCount[i] = iTempMatchCounter;
                         }
-                        if (!string.IsNullOrEmpty(IRegexProfileCollection[i].Checksum))
+                        else if (!string.IsNullOrEmpty(IRegexProfileCollection[i].Checksum))
                         {
                             iMatchRegexCount[i] = iTempMatchCounter;
                         }
@@ -615,6 +617,12 @@ namespace DDEngine
                     iList.AddRange(iMatchCaseStringCount);
 
                     iMatchCount = iMatchCount.Zip(iList.ToArray(), (x, y) => x + y).ToArray();
+                }
+                else
+                {
+                    iMatchCount = IRegexProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor).Count)
+                        .Concat(IStringProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor, RegexOptions.IgnoreCase).Count))
+                        .Concat(ICaseStringProfileCollection.Select(reg => Regex.Matches(Content, reg.SearchFor).Count)).ToArray();
                 }
             }
             catch (Exception Ex)

@@ -60,14 +60,22 @@ public class DataDiscoveryTests
         File.WriteAllText(path, ProfileXml);
         Profile profile = (Profile)XMLParser.ParseXML(path, typeof(Profile));
 
+        const string text = "Cards 4111-1111-1111-1111 and 5500-0000-0000-0004.\nThe Password is PRJ-ALPHA, not prj-alpha.";
         ErrorDetail error;
         string tempTag, dbTag;
-        string scan = Scan(profile, "Cards 4111-1111-1111-1111 and 5500-0000-0000-0004.\nThe Password is PRJ-ALPHA, not prj-alpha.", out error, out tempTag, out dbTag);
+        string scan = Scan(profile, text, out error, out tempTag, out dbTag);
 
         Assert.True(error.bIsSuccess);
         Assert.Equal("<ps><p><n>Credit Card Number</n><rl>5</rl><c>2</c><cn>Low</cn><mv>10</mv></p><p><n>Password</n><rl>3</rl><c>1</c><cn>Low</cn><mv>1</mv></p><p><n>Project Code</n><rl>2</rl><c>1</c><cn>Low</cn><mv>4</mv></p></ps>", scan);
         Assert.Equal("<crm><cps><t>PCI DSS</t><t>Internal Codes</t></cps><rlt>15</rlt><mvt>25</mvt><count>4</count></crm>", tempTag);
         Assert.Equal("<ps><p><n>Credit Card Number</n><rl>5</rl><c>2</c><cn>Low</cn><mv>10</mv><t>PCI DSS</t></p><p><n>Password</n><rl>3</rl><c>1</c><cn>Low</cn><mv>1</mv><t>PCI DSS, Internal Codes</t></p><p><n>Project Code</n><rl>2</rl><c>1</c><cn>Low</cn><mv>4</mv><t>Internal Codes</t></p></ps>", dbTag);
+
+        // ShowRegexCount 1 counts every match of every pattern as well
+        Profile all = (Profile)XMLParser.ParseXML(path, typeof(Profile));
+        all.ShowRegexCount = 1;
+        string allTempTag;
+        Assert.Contains("<n>Credit Card Number</n><rl>5</rl><c>2</c>", Scan(all, text, out error, out allTempTag, out dbTag));
+        Assert.Equal(tempTag, allTempTag);
     }
 
     [Fact]
@@ -102,15 +110,19 @@ public class DataDiscoveryTests
     }
 
     [Fact]
-    public void LuhnChecksumRaisesConfidenceOnlyForValidNumbers()
+    public void LuhnChecksumCountsOnlyValidNumbersAndRaisesConfidence()
     {
-        Pattern invalid = Card(evidence: new SupportEvidence());
-        invalid.Checksum = "Luhn";
-        Assert.Contains("<cn>Low</cn>", Scan("4111-1111-1111-1112", invalid));
+        const string text = "4111-1111-1111-1112 then 4111-1111-1111-1111";
+        Pattern checksumOnly = Card();
+        checksumOnly.Checksum = "Luhn";
+        Assert.Contains("<c>1</c><cn>Low</cn>", Scan(text, checksumOnly));
 
-        Pattern valid = Card(evidence: new SupportEvidence());
-        valid.Checksum = "Luhn";
-        Assert.Contains("<c>1</c><cn>Heigh</cn>", Scan("4111-1111-1111-1111", valid));
+        // the scan of a pattern stops at its first number that passes both, and the next pattern is scanned in full
+        Pattern withEvidence = Card(evidence: new SupportEvidence());
+        withEvidence.Checksum = "Luhn";
+        Pattern next = Card(evidence: new SupportEvidence());
+        next.Name = "Next";
+        Assert.Equal("<ps><p><n>Card</n><rl>5</rl><c>1</c><cn>Heigh</cn><mv>10</mv></p><p><n>Next</n><rl>5</rl><c>2</c><cn>Low</cn><mv>10</mv></p></ps>", Scan(text, withEvidence, next));
     }
 
     [Fact]

@@ -13,7 +13,8 @@ namespace XMLManager
         public string Name { get; set; }
 
         /// <summary>
-        /// 1 sets DataDiscovery's bIsGetAllCount
+        /// 1 sets DataDiscovery's bIsGetAllCount: every match of every pattern is counted, without
+        /// supporting evidence or checksums
         /// </summary>
         [XmlElement("showregexcount")]
         public int ShowRegexCount { get; set; }
