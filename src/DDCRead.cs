@@ -60,7 +60,7 @@ namespace DDEngine
                 entries = zip.Entries.Where(b => b.FullName == loc);
                 // The entry must be matched exactly once. If the part named by loc is absent,
                 // nothing is read and no error is recorded.
-                if ((entries.Count() == 1))
+                if (entries.Count() == 1)
                 {
                     Stream Streamreader = entries.First().Open();
                     XmlTextReader textReader = new XmlTextReader(Streamreader);
@@ -100,7 +100,7 @@ namespace DDEngine
 
                 // If the part named by loc is absent, this method returns without reading and
                 // leaves ObjErrorDetails unchanged.
-                if ((data.Count() == 1))
+                if (data.Count() == 1)
                 {
                     Stream Streamreader = data.First().Open();
                     XmlTextReader textReader = new XmlTextReader(Streamreader);
@@ -140,7 +140,7 @@ namespace DDEngine
 
                 // If the part named by loc is absent, this method returns without reading and
                 // leaves ObjErrorDetails unchanged.
-                if ((data.Count() == 1))
+                if (data.Count() == 1)
                 {
                     Stream Streamreader = data.First().Open();
                     XmlTextReader textReader = new XmlTextReader(Streamreader);
@@ -182,7 +182,7 @@ namespace DDEngine
 
                 // If the part named by loc is absent, this method returns without reading and
                 // leaves ObjErrorDetails unchanged.
-                if ((data.Count() == 1))
+                if (data.Count() == 1)
                 {
                     Stream Streamreader = data.First().Open();
                     XmlTextReader textReader = new XmlTextReader(Streamreader);
@@ -218,7 +218,6 @@ namespace DDEngine
         {
             int slideNumber = 0;
             string strText = "";
-            MemoryStream strMem = new MemoryStream();
             StringBuilder sb = new StringBuilder();
             ZipArchive zip = null;
 
@@ -238,7 +237,6 @@ namespace DDEngine
                     textReader.XmlResolver = null;
 
                     XDocument doc = XDocument.Load(textReader, LoadOptions.SetBaseUri);
-                    var text = doc.Root.Value;
 
                     // This namespace is fixed because slide roots are in the presentationml
                     // namespace, while the visible text runs are DrawingML a:t elements.
@@ -253,7 +251,6 @@ namespace DDEngine
                     textReader.Dispose();
                 }
                 strText = sb.ToString();
-                strMem.Dispose();
                 sb.Clear();
                 sb = null;
                 zip.Dispose();
@@ -366,7 +363,6 @@ namespace DDEngine
 
                     doc.close();
 
-                    inputfile.exists();
                     if (strip != null)
                     {
                         strip = null;

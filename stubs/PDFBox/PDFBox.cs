@@ -16,11 +16,6 @@ namespace java.io
         {
             this.path = path;
         }
-
-        public bool exists()
-        {
-            return System.IO.File.Exists(path);
-        }
     }
 }
 
