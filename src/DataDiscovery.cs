@@ -267,7 +267,7 @@ namespace DDEngine
         /// <returns></returns>
         public string GetSensitiveInfo(string Content, ref ErrorDetail ObjErrorDetail, ref string tempTag, ref string DBTag)
         {
-            string m_strScanString = "";
+            string strScanString = "";
             tempList = new List<string>();
 
             try
@@ -281,9 +281,9 @@ namespace DDEngine
                     ClassifyinChunks(Content, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref ObjErrorDetail);
 
                     //Prepare scan string(XML formatted) and defined temlpates related to those patterns
-                    m_strScanString = PrepareTaggingString(m_Profile.Templates, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, iMatchCount, ref tempList, ref tempTag, ref patterntempList);
+                    strScanString = PrepareTaggingString(m_Profile.Templates, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, iMatchCount, ref tempList, ref tempTag, ref patterntempList);
 
-                    DBTag = m_strScanString;
+                    DBTag = strScanString;
 
                     for(int p = 0; p < patterntempList.Count(); p++)
                     {
@@ -294,7 +294,7 @@ namespace DDEngine
                         DBTag = DBTag.Replace(">" + beforePattern + "<", ">" + afterPattern + "<");
                     }
 
-                    m_strScanString = removeTempTag(m_strScanString);
+                    strScanString = removeTempTag(strScanString);
                 }
                 else
                 {
@@ -305,7 +305,7 @@ namespace DDEngine
             {
                 WriteErrorLog(Ex.Message, Content);
             }
-            return m_strScanString;
+            return strScanString;
         }
         #endregion Public Methods
 
@@ -717,11 +717,11 @@ namespace DDEngine
                             SensitiveProfileCollection[i].MonetaryValue = iMonetoryValueFlag.ToString();
                         }
 
-                        Int64 iMatchMultoMonetory = Convert.ToInt64(SensitiveProfileCollection[i].RiskLevel) * SensitiveProfileCollection[i].MatchCount;
-                        Int64 iRiskMultoMatch = Convert.ToInt64(SensitiveProfileCollection[i].MonetaryValue) * SensitiveProfileCollection[i].MatchCount;
+                        Int64 iRiskMultoMatch = Convert.ToInt64(SensitiveProfileCollection[i].RiskLevel) * SensitiveProfileCollection[i].MatchCount;
+                        Int64 iMonetoryMultoMatch = Convert.ToInt64(SensitiveProfileCollection[i].MonetaryValue) * SensitiveProfileCollection[i].MatchCount;
 
-                        iMonetoryValue = iMonetoryValue + iRiskMultoMatch;
-                        iRiskLevel = iRiskLevel + iMatchMultoMonetory;
+                        iMonetoryValue = iMonetoryValue + iMonetoryMultoMatch;
+                        iRiskLevel = iRiskLevel + iRiskMultoMatch;
                         iTotalMatchCount = iTotalMatchCount + SensitiveProfileCollection[i].MatchCount;
                         TagsNameList.Add(SensitiveProfileCollection[i].Name);
                     }
@@ -747,10 +747,10 @@ namespace DDEngine
         /// <returns></returns>
         private string ReplaceTag(String TaggedString, List<string> TagsName)
         {
-            string m_strTaggedString = "";
+            string strTaggedString = "";
             try
             {
-                m_strTaggedString = TaggedString.Replace("<name>", "<n>").Trim()
+                strTaggedString = TaggedString.Replace("<name>", "<n>").Trim()
                     .Replace("</name>", "</n>").Trim()
                     .Replace("<pattern>", "<p>").Trim()
                     .Replace("</pattern>", "</p>").Trim()
@@ -794,19 +794,19 @@ namespace DDEngine
                     string beforePattern = TagsName[i].Replace(" ", "");
                     string afterPattern = TagsName[i];
 
-                    m_strTaggedString = m_strTaggedString.Replace(">" + beforePattern + "<", ">" + afterPattern + "<");
+                    strTaggedString = strTaggedString.Replace(">" + beforePattern + "<", ">" + afterPattern + "<");
                 }
 
-                m_strTaggedString = m_strTaggedString.Replace("<HasCheckSum>false</HasCheckSum>", "");
-                m_strTaggedString = m_strTaggedString.Replace("<HasCheckSum>true</HasCheckSum>", "");
-                m_strTaggedString += "</ps>";
+                strTaggedString = strTaggedString.Replace("<HasCheckSum>false</HasCheckSum>", "");
+                strTaggedString = strTaggedString.Replace("<HasCheckSum>true</HasCheckSum>", "");
+                strTaggedString += "</ps>";
             }
             catch (Exception Ex)
             {
                 WriteErrorLog(Ex.Message);
             }
 
-            return m_strTaggedString;
+            return strTaggedString;
         }
 
         /// <summary>
