@@ -1453,8 +1453,8 @@ namespace DDEngine
             int intCounter = 1;
             try
             {
-                IEnumerable<string> ChacheFileLocation = File.ReadLines(cacheFilePath);
-                foreach (string records in ChacheFileLocation)
+                IEnumerable<string> CacheFileLines = File.ReadLines(cacheFilePath);
+                foreach (string records in CacheFileLines)
                 {
                     XmlSerializer deserializer = new XmlSerializer(typeof(PatterExchnCollection));
 
@@ -1686,7 +1686,7 @@ namespace DDEngine
                 {
                     try
                     {
-                        string createDBCommand = new SqlConnectionStringBuilder
+                        string strCreateDBConnectionString = new SqlConnectionStringBuilder
                         {
                             DataSource = m_DBInfo.ServerName,
                             IntegratedSecurity = m_DBInfo.WindowsAuthentication,
@@ -1694,7 +1694,7 @@ namespace DDEngine
                             Password = m_DBInfo.WindowsAuthentication ? string.Empty : m_DBInfo.Password
                         }.ConnectionString.Replace("Integrated Security=True", "Integrated Security=SSPI");
 
-                        using (SqlConnection connection = new SqlConnection(createDBCommand.TrimEnd(';') + ";" + "Connection TimeOut=300"))
+                        using (SqlConnection connection = new SqlConnection(strCreateDBConnectionString.TrimEnd(';') + ";" + "Connection TimeOut=300"))
                         {
                             using (SqlCommand command = new SqlCommand())
                             {
